@@ -9,6 +9,8 @@ namespace Utils {
     /// </summary>
     public static class Logger {
         static readonly object syncRoot = new object();
+        static readonly string name = Assembly.GetEntryAssembly().GetName().Name;
+        static readonly string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), name);
 
         public static void Trace(string format, params object[] args) {
             Write("TRACE", format, args);
@@ -23,8 +25,6 @@ namespace Utils {
         }
 
         static void Write(string level, string format, object[] args) {
-            string name = Assembly.GetEntryAssembly().GetName().Name;
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), name);
             string line = String.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2}", DateTime.Now, level, String.Format(format, args));
             lock (syncRoot) {
                 Directory.CreateDirectory(folder);
