@@ -10,7 +10,7 @@ namespace Utils {
     public static class Logger {
         static readonly object syncRoot = new object();
         static readonly string name = Assembly.GetEntryAssembly().GetName().Name;
-        static readonly string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), name);
+        static readonly string folder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), name)).FullName;
 
         public static void Trace(string format, params object[] args) {
             Write("TRACE", format, args);
@@ -27,7 +27,6 @@ namespace Utils {
         static void Write(string level, string format, object[] args) {
             string line = String.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2}", DateTime.Now, level, String.Format(format, args));
             lock (syncRoot) {
-                Directory.CreateDirectory(folder);
                 File.AppendAllText(Path.Combine(folder, name + ".log"), line + Environment.NewLine);
             }
         }

@@ -101,10 +101,7 @@ namespace Google.Apis.Gmail.v1 {
                 public FormatEnum? Format { get; set; }
 
                 public enum FormatEnum {
-                    [StringValue("minimal")] Minimal,
-                    [StringValue("full")] Full,
-                    [StringValue("raw")] Raw,
-                    [StringValue("metadata")] Metadata
+                    [StringValue("raw")] Raw
                 }
 
                 public override string MethodName => "get";
