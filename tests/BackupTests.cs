@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using MimeKit;
 using Xunit;
@@ -45,10 +46,13 @@ namespace BeldaRo.Tests {
             return port;
         }
 
+        static readonly Encoding Latin1 = Encoding.GetEncoding("iso-8859-1");
+
         void AddMessages(params string[] ids) {
             foreach (string id in ids) {
                 File.WriteAllText(Path.Combine(mailbox, id + ".eml"),
-                    "From: alice@example.com\r\nTo: bob@example.com\r\nSubject: Hello, World #" + id + "\r\nMessage-Id: <" + id + "@example.com>\r\n\r\nBody of " + id + "\r\n");
+                    "From: alice@example.com\r\nTo: bob@example.com\r\nSubject: Hello, World #" + id + "\r\nMessage-Id: <" + id + "@example.com>\r\n" +
+                    "Content-Type: text/plain; charset=iso-8859-1\r\n\r\nBody of " + id + " \u00e0 caf\u00e9\r\n", Latin1);
             }
         }
 
@@ -70,7 +74,7 @@ namespace BeldaRo.Tests {
 
             Assert.Equal(Ids(1, 105), Assert.Single(SavedIdsPerRun()));
             string folder = Directory.GetDirectories(backupFolder).Single();
-            Assert.True(File.Exists(Path.Combine(folder, "HelloWorldm042_m042.eml")));
+            Assert.Contains("Body of m042 \u00e0 caf\u00e9", File.ReadAllText(Path.Combine(folder, "HelloWorldm042_m042.eml"), Latin1));
             Assert.Equal(Ids(6, 105), config.LatestDownloadedMessageIds);
         }
 
@@ -114,6 +118,20 @@ namespace BeldaRo.Tests {
             await Assert.ThrowsAnyAsync<Exception>(() => backupController.MakeBackupAsync());
 
             Assert.Contains("BackupController.MakeBackup: exception", Program.Log());
+        }
+
+        [Fact]
+        public async Task ServerLostBetweenBatches_FailsTheBackup_AndKeepsTheUnsavedIdsOut() {
+            AddMessages(Ids(1, 201).ToArray());
+
+            Task backup = backupController.MakeBackupAsync();
+            while (!backup.IsCompleted && (!Directory.Exists(backupFolder) || Directory.GetFiles(backupFolder, "*.eml", SearchOption.AllDirectories).Length < 200)) {
+                await Task.Delay(50);
+            }
+            server.Stop();
+
+            await Assert.ThrowsAnyAsync<Exception>(() => backup);
+            Assert.Equal(Ids(101, 200), config.LatestDownloadedMessageIds);
         }
 
         [Fact]

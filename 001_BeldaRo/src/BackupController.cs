@@ -234,9 +234,8 @@ namespace BeldaRo {
                             base64DecodedValue = base64DecodedValue.Trim('\0').Replace('-', '+').Replace('_', '/');
 
                             byte[] bytes = Convert.FromBase64String(base64DecodedValue);
-                            string result = System.Text.Encoding.UTF8.GetString(bytes);
 
-                            MimeParser mimeParser = new MimeParser(GenerateStreamFromString(result), false);
+                            MimeParser mimeParser = new MimeParser(new MemoryStream(bytes), false);
 
                             MimeMessage mimeMessage = mimeParser.ParseMessage();
 
@@ -256,11 +255,10 @@ namespace BeldaRo {
                                 // This trims the subject so the folder and subject fit in 230
                                 // characters, leaving room for "_", the id and ".eml". For
                                 // example, a 250-character path loses 20 characters. If the folder
-                                // path alone is longer than 230, the Substring length goes
-                                // negative.
+                                // path alone is longer than 230, the whole subject is dropped.
                                 if (uniqueFilePath.Length > maxFileNameLen) {
                                     var diff = uniqueFilePath.Length - maxFileNameLen;
-                                    messageSubject = messageSubject.Substring(0, messageSubject.Length - diff);
+                                    messageSubject = messageSubject.Substring(0, Math.Max(0, messageSubject.Length - diff));
                                 }
 
                                 // Appending the message id keeps files unique when subjects match
@@ -289,11 +287,12 @@ namespace BeldaRo {
                 Utils.Logger.Trace("BackupController.DownloadEmailsAsync: begin execution of batch request {0}/{1}", chunkCounter, chunks.Count);
 
                 try {
-                    // A failing batch is only logged. The loop goes on and still records this
-                    // chunk's ids as downloaded.
+                    // A failing batch is logged and rethrown, so this chunk's ids are not recorded
+                    // as downloaded and the next run gets them again.
                     await batchRequest.ExecuteAsync();
                 } catch (Exception ex) {
                     Utils.Logger.Warn("BackupController.DownloadEmailsAsync: exception: {0}", ex.ToString());
+                    throw;
                 }
 
                 Utils.Logger.Trace("BackupController.DownloadEmailsAsync: end execution of batch request  {0}/{1}", chunkCounter, chunks.Count);
@@ -349,19 +348,6 @@ namespace BeldaRo {
             }
 
             return sb.ToString();
-        }
-
-        /// <summary>
-        /// StreamWriter writes UTF-8 by default, matching the decode above. The writer is left
-        /// undisposed so the stream stays open for the parser.
-        /// </summary>
-        private Stream GenerateStreamFromString(string s) {
-            var stream = new MemoryStream();
-            var writer = new StreamWriter(stream);
-            writer.Write(s);
-            writer.Flush();
-            stream.Position = 0;
-            return stream;
         }
 
         public override string GetOldestBackupFile() {

@@ -21,9 +21,10 @@ namespace GoogleHelper
 			while (true)
 			{
 				Utils.Logger.Trace("GoogleHelper.GetCredentialsAsync: attemptCount is {0}", new object[] { currentAttempt });
-				var task = TryAuthorizeAsync(credentialsResourceName, userToAuthorize, scopes);
-				// A timed-out attempt is not cancelled; it keeps running in the background, so a
-				// later attempt can overlap with it, sharing the same file data store.
+				var cancellationTokenSource = new CancellationTokenSource();
+				var task = TryAuthorizeAsync(credentialsResourceName, userToAuthorize, scopes, cancellationTokenSource.Token);
+				// A timed-out attempt is cancelled, which releases its local listener before the
+				// next attempt starts.
 				var firstCompletedTask = await Task.WhenAny(task, Task.Delay(secondsToWaitBetweenAttempts * 1000));
 				if (firstCompletedTask == task)
 				{
@@ -39,6 +40,7 @@ namespace GoogleHelper
 					Utils.Logger.Error("GoogleHelper.GetCredentialsAsync: attempt {0} timeout, trying again", new object[] { currentAttempt });
 					currentAttempt++;
 					Utils.Logger.Trace("GoogleHelper.GetCredentialsAsync: task status after {0} seconds of waiting is {1}", new object[] { secondsToWaitBetweenAttempts, task.Status });
+					cancellationTokenSource.Cancel();
 					// With 3 attempts of 300 seconds each, the caller gives up after about 15
 					// minutes.
 					if (currentAttempt == maxAttemptCount)
@@ -67,7 +69,7 @@ namespace GoogleHelper
 			return Credential;
 		}
 
-		private static async Task<UserCredential> TryAuthorizeAsync(string credentialsResourceName, string userToAuthorize, string[] scopes)
+		private static async Task<UserCredential> TryAuthorizeAsync(string credentialsResourceName, string userToAuthorize, string[] scopes, CancellationToken cancellationToken)
 		{
 			Assembly assembly = Assembly.GetEntryAssembly();
 			// The resource name must match the manifest name in the entry assembly, not this
@@ -78,7 +80,7 @@ namespace GoogleHelper
 					GoogleClientSecrets.Load(stream).Secrets,
 					scopes,
 					userToAuthorize,
-					CancellationToken.None,
+					cancellationToken,
 					new FileDataStore(System.IO.Path.GetFileNameWithoutExtension(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName)));
 			}
 		}
