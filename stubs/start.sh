@@ -13,4 +13,4 @@ cp "$root/stubs/token.json" "$store/Google.Apis.Auth.OAuth2.Responses.TokenRespo
 mono "$root/stubs/GmailServer/bin/Debug/net48/GmailServer.exe" "$(realpath "$1")" "$port" &
 server=$!
 trap 'kill $server' EXIT
-GMAIL_API_URL="http://127.0.0.1:$port/" mono "$root/001_BeldaRo/bin/Debug/net48/BeldaRo.exe"
+GMAIL_API_URL="http://127.0.0.1:$port/" mono "$root/BeldaRo/bin/Debug/net48/BeldaRo.exe"
