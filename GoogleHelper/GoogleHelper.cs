@@ -20,7 +20,7 @@ namespace GoogleHelper
 			Credential = null;
 			while (true)
 			{
-				Utils.Logger.Trace("GoogleHelper.GetCredentialsAsync: attemptCount is {0}", new object[] { currentAttempt });
+				Utils.Logger.Trace("GoogleHelper.GetCredentialsAsync: attemptCount is {0}", currentAttempt);
 				var cancellationTokenSource = new CancellationTokenSource();
 				var task = TryAuthorizeAsync(credentialsResourceName, userToAuthorize, scopes, cancellationTokenSource.Token);
 				// A timed-out attempt is cancelled, which releases its local listener before the
@@ -28,7 +28,7 @@ namespace GoogleHelper
 				var firstCompletedTask = await Task.WhenAny(task, Task.Delay(secondsToWaitBetweenAttempts * 1000));
 				if (firstCompletedTask == task)
 				{
-					Utils.Logger.Error("GoogleHelper.GetCredentialsAsync: attempt {0} success, got credentials.", new object[] { currentAttempt });
+					Utils.Logger.Error("GoogleHelper.GetCredentialsAsync: attempt {0} success, got credentials.", currentAttempt);
 					// Result does not block here because the task has already completed; if
 					// authorization failed, this rethrows wrapped in an AggregateException instead
 					// of retrying.
@@ -37,9 +37,9 @@ namespace GoogleHelper
 				}
 				else
 				{
-					Utils.Logger.Error("GoogleHelper.GetCredentialsAsync: attempt {0} timeout, trying again", new object[] { currentAttempt });
+					Utils.Logger.Error("GoogleHelper.GetCredentialsAsync: attempt {0} timeout, trying again", currentAttempt);
 					currentAttempt++;
-					Utils.Logger.Trace("GoogleHelper.GetCredentialsAsync: task status after {0} seconds of waiting is {1}", new object[] { secondsToWaitBetweenAttempts, task.Status });
+					Utils.Logger.Trace("GoogleHelper.GetCredentialsAsync: task status after {0} seconds of waiting is {1}", secondsToWaitBetweenAttempts, task.Status);
 					cancellationTokenSource.Cancel();
 					// With 3 attempts of 300 seconds each, the caller gives up after about 15
 					// minutes.
