@@ -169,7 +169,7 @@ namespace BeldaRo {
 
                 Utils.Logger.Trace("BackupController.RunAsync: detected {0} new messages", newMessageIds.Count);
 
-                await this.DownloadEmailsAsync(service, newMessageIds);
+                await DownloadEmailsAsync(service, newMessageIds);
             } else {
                 throw new InvalidOperationException("BackupController.RunAsync: Unknown syncMode: " + syncMode);
             }
@@ -228,12 +228,12 @@ namespace BeldaRo {
                         }
 
                         if (msg != null) {
-                            var base64DecodedValue = msg.Raw;
+                            var base64EncodedValue = msg.Raw;
                             // Raw holds base64url text. Swapping '-' and '_' for '+' and '/' turns
                             // it into standard base64 that Convert.FromBase64String accepts.
-                            base64DecodedValue = base64DecodedValue.Trim('\0').Replace('-', '+').Replace('_', '/');
+                            base64EncodedValue = base64EncodedValue.Trim('\0').Replace('-', '+').Replace('_', '/');
 
-                            byte[] bytes = Convert.FromBase64String(base64DecodedValue);
+                            byte[] bytes = Convert.FromBase64String(base64EncodedValue);
 
                             MimeParser mimeParser = new MimeParser(new MemoryStream(bytes), false);
 
@@ -247,17 +247,17 @@ namespace BeldaRo {
 
                             // Only the subject is joined here, to measure the path length before
                             // the id and ".eml" are appended.
-                            var uniqueFilePath = Path.Combine(currentBackupDirectoryName, messageSubject);
+                            var subjectFilePath = Path.Combine(currentBackupDirectoryName, messageSubject);
 
                             try {
-                                int maxFileNameLen = 230;
+                                int maxFilePathLen = 230;
 
                                 // This trims the subject so the folder and subject fit in 230
                                 // characters, leaving room for "_", the id and ".eml". For
                                 // example, a 250-character path loses 20 characters. If the folder
                                 // path alone is longer than 230, the whole subject is dropped.
-                                if (uniqueFilePath.Length > maxFileNameLen) {
-                                    var diff = uniqueFilePath.Length - maxFileNameLen;
+                                if (subjectFilePath.Length > maxFilePathLen) {
+                                    var diff = subjectFilePath.Length - maxFilePathLen;
                                     messageSubject = messageSubject.Substring(0, Math.Max(0, messageSubject.Length - diff));
                                 }
 
@@ -280,9 +280,7 @@ namespace BeldaRo {
                     });
                 }
 
-                int countOfBatcherRequests = batchRequest.Count;
-
-                Utils.Logger.Trace("BackupController.DownloadEmailsAsync: count of batched requests: {0}", countOfBatcherRequests);
+                Utils.Logger.Trace("BackupController.DownloadEmailsAsync: count of batched requests: {0}", batchRequest.Count);
 
                 Utils.Logger.Trace("BackupController.DownloadEmailsAsync: begin execution of batch request {0}/{1}", chunkCounter, chunks.Count);
 
